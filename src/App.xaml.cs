@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ElviDor;
+
+public partial class App : Application
+{
+}
