@@ -9,7 +9,8 @@ namespace ElviDor.Services;
 
 public class UpdateService
 {
-    private const string VersionUrl = "https://updates.example/filecopytool/version.json";
+    private static string VersionUrl =>
+        Environment.GetEnvironmentVariable("ELVIDOR_UPDATE_URL") ?? "https://updates.example/filecopytool/version.json";
 
     private static readonly HttpClient Http = new();
 
