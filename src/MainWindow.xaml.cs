@@ -211,7 +211,15 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            Directory.CreateDirectory(destRoot);
+            try
+            {
+                Directory.CreateDirectory(destRoot);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Impossible de créer la destination : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
         }
 
         List<string> items = CopyEngine.ParseListItems(ListBox.Text);
@@ -245,6 +253,11 @@ public partial class MainWindow : Window
                 // The scan runs off the UI thread so a large tree does not freeze the window. The
                 // locals hold the values the lambda reads.
                 wouldOverwrite = await Task.Run(() => CopyEngine.WouldOverwriteAnyFile(itemsSnapshot, srcSnapshot, dstSnapshot, overwrite, onlyNewer));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, "Vérification impossible : " + ex.Message, "Erreur", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
             finally
             {

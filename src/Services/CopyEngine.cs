@@ -30,7 +30,8 @@ public static class CopyEngine
     }
 
     /// <summary>Chemin relatif vis-à-vis de la racine source : un chemin déjà relatif reste tel quel, un chemin
-    /// absolu strictement sous la racine source est ramené à la partie relative.</summary>
+    /// absolu strictement sous la racine source est ramené à la partie relative, un autre chemin absolu perd sa racine
+    /// et reste ainsi sous la racine source.</summary>
     public static string GetRelativePathFromSource(string path, string sourceRoot)
     {
         var trimmed = path.Trim().Trim('"');
@@ -40,6 +41,7 @@ public static class CopyEngine
             var full = Path.GetFullPath(trimmed);
             if (full.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase))
                 return full.Substring(fullRoot.Length);
+            trimmed = trimmed.Substring(Path.GetPathRoot(trimmed)!.Length);
         }
         return trimmed.TrimStart('\\');
     }
@@ -145,6 +147,7 @@ public static class CopyEngine
                 log.Report(dryRun
                     ? $"SIMULATION BACKUP : {dest} -> (dossier de backup non configuré)"
                     : $"ERREUR : dossier de backup non configuré, impossible de sauvegarder {dest}");
+                if (!dryRun) return;
             }
             else
             {

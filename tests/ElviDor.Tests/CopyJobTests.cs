@@ -69,6 +69,24 @@ public class CopyJobTests
         Assert.Equal([Path.Combine("docs", "a.txt")], copied);
         Assert.Equal("new", File.ReadAllText(Path.Combine(Dest, "docs", "a.txt")));
         Assert.Equal("old", File.ReadAllText(Path.Combine(Backup, RunTimestamp, "docs", "a.txt")));
+
+        Write("dest", Path.Combine("docs", "a.txt"), "kept");
+        var log = new ListLog();
+        Assert.Empty(Run("docs", log, null, overwrite: true));
+        Assert.Equal("kept", File.ReadAllText(Path.Combine(Dest, "docs", "a.txt")));
+        Assert.Single(log.Lines, l => l.StartsWith("ERREUR : dossier de backup non configuré"));
+    }
+
+    [Fact]
+    public void AnAbsoluteItemOutsideTheSourceIsLookedForUnderTheSource()
+    {
+        var outside = Write("outside", "x.txt", "x");
+        var log = new ListLog();
+
+        Assert.False(CopyEngine.WouldOverwriteAnyFile([outside], Source, Dest, overwrite: true, onlyNewer: false));
+        Assert.Empty(Run(outside, log, Backup, overwrite: true));
+        Assert.StartsWith("MANQUE : " + Source, Assert.Single(log.Lines));
+        Assert.Equal("x", File.ReadAllText(outside));
     }
 
     [Fact]
