@@ -83,10 +83,10 @@ public static class CopyEngine
             var relative = GetRelativePathFromSource(raw, sourceRoot);
             foreach (var rel in ExpandFileRelativePaths(relative, sourceRoot))
             {
-                var redFile = Path.Combine(destRoot, rel);
-                if (!File.Exists(redFile)) continue;
+                var destFile = Path.Combine(destRoot, rel);
+                if (!File.Exists(destFile)) continue;
                 var source = Path.Combine(sourceRoot, rel);
-                if (onlyNewer ? File.GetLastWriteTime(source) > File.GetLastWriteTime(redFile) : overwrite)
+                if (onlyNewer ? File.GetLastWriteTime(source) > File.GetLastWriteTime(destFile) : overwrite)
                     return true;
             }
         }
