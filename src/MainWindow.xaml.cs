@@ -247,12 +247,8 @@ public partial class MainWindow : Window
             bool wouldOverwrite;
             try
             {
-                string srcSnapshot = sourceRoot;
-                string dstSnapshot = destRoot;
-                List<string> itemsSnapshot = items;
-                // The scan runs off the UI thread so a large tree does not freeze the window. The
-                // locals hold the values the lambda reads.
-                wouldOverwrite = await Task.Run(() => CopyEngine.WouldOverwriteAnyFile(itemsSnapshot, srcSnapshot, dstSnapshot, overwrite, onlyNewer));
+                // The scan runs off the UI thread so a large tree does not freeze the window.
+                wouldOverwrite = await Task.Run(() => CopyEngine.WouldOverwriteAnyFile(items, sourceRoot, destRoot, overwrite, onlyNewer));
             }
             catch (Exception ex)
             {
