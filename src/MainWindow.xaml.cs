@@ -421,15 +421,15 @@ public partial class MainWindow : Window
         CopyModifiedButton.IsEnabled = count > 0;
     }
 
-    private void ModifiedList_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void ModifiedList_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == System.Windows.Input.Key.Delete)
+        if (e.Key == Key.Delete)
         {
             // Delete reuses the Remove handler, so it has the same busy guard and the same
             // empty-selection message.
             RemoveModified_Click(sender, e);
         }
-        else if (e.Key == System.Windows.Input.Key.C && (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) != 0)
+        else if (e.Key == Key.C && (Keyboard.Modifiers & ModifierKeys.Control) != 0)
         {
             CopyModifiedToClipboard(fullPaths: false);
             // Marking the key handled stops the ListBox from also running its own Ctrl+C copy.
